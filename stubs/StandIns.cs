@@ -31,7 +31,13 @@ namespace MibeZa.Stubs
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             WebApplication app = builder.Build();
             backend.Map(app, node.Port);
-            await app.StartAsync();
+            try { await app.StartAsync(); }
+            catch
+            {
+                // Take the entry node's certificate back out of the Root store.
+                node.Dispose();
+                throw;
+            }
             return new StandIns(app, node);
         }
 
