@@ -121,9 +121,9 @@ namespace MibeZa.Stubs
                 int n = await stream.ReadAsync(buffer);
                 if (n == 0) return null;
                 received.Write(buffer, 0, n);
-                byte[] all = received.ToArray();
-                int end = all.AsSpan().IndexOf("\r\n\r\n"u8);
-                if (end >= 0) return (Encoding.ASCII.GetString(all, 0, end), all[(end + 4)..]);
+                ReadOnlySpan<byte> all = received.GetBuffer().AsSpan(0, (int)received.Length);
+                int end = all.IndexOf("\r\n\r\n"u8);
+                if (end >= 0) return (Encoding.ASCII.GetString(all[..end]), all[(end + 4)..].ToArray());
             }
             return null;
         }

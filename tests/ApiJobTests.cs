@@ -87,7 +87,7 @@ namespace MibeZa.Core.Tests
         public async Task RevokeFreesKeyForAnotherAccount()
         {
             string first = await StandInsFixture.SignUpAsync(_api), second = await StandInsFixture.SignUpAsync(_api);
-            string server = (await _api.ServersAsync(first)).Servers!.First(s => !s.Locked).Id!;
+            string server = (await StandInsFixture.OpenServerAsync(_api, first)).Id!;
             string key = Convert.ToBase64String(Guid.NewGuid().ToByteArray());
             Assert.True((await _api.WgRegisterAsync(first, key, server)).Ok);
             Assert.Equal("key_in_use", (await _api.WgRegisterAsync(second, key, server)).Error);

@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -34,7 +33,7 @@ namespace MibeZa.Core.Tests
         {
             ApiClient api = StandInsFixture.Client();
             string token = await StandInsFixture.SignUpAsync(api);
-            string server = (await api.ServersAsync(token)).Servers!.First(s => !s.Locked).Id!;
+            string server = (await StandInsFixture.OpenServerAsync(api, token)).Id!;
             string key = Convert.ToBase64String(Guid.NewGuid().ToByteArray()) + "+/=";
             string node = (await api.WgRegisterAsync(token, key, server)).Server!.EndpointIp!;
 

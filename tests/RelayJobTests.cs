@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -16,7 +15,7 @@ namespace MibeZa.Core.Tests
         private static async Task<Server> ListedServerAsync()
         {
             ApiClient api = StandInsFixture.Client();
-            return (await api.ServersAsync(await StandInsFixture.SignUpAsync(api))).Servers!.First(s => !s.Locked);
+            return await StandInsFixture.OpenServerAsync(api, await StandInsFixture.SignUpAsync(api));
         }
 
         /// <summary>Sends a CONNECT to a loopback echo listener through the relay; gives the status line.</summary>

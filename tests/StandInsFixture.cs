@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -30,6 +31,10 @@ namespace MibeZa.Core.Tests
         /// <summary>Registers a fresh account and returns its token.</summary>
         public static async Task<string> SignUpAsync(ApiClient api) =>
             (await api.RegisterAsync($"{Guid.NewGuid():N}@example.com", "password1")).Token!;
+
+        /// <summary>The first listed server that the account may use.</summary>
+        public static async Task<Server> OpenServerAsync(ApiClient api, string token) =>
+            (await api.ServersAsync(token)).Servers!.First(s => !s.Locked);
 
         private sealed class Redirect : DelegatingHandler
         {
