@@ -93,9 +93,10 @@ namespace MibeZa.Core.Relay
                     // After Stop the token is cancelled, so a failed accept ends the loop instead
                     // of rebinding.
                     if (ct.IsCancellationRequested) return;
-                    // Something disturbed the listener — rebind the same
-                    // loopback port so the already-installed WireGuard
+                    // Something disturbed the listener — close it and rebind the
+                    // same loopback port so the already-installed WireGuard
                     // endpoint keeps working.
+                    try { listener.Stop(); } catch { }
                     TcpListener? rebound = await TryRebindAsync(ct).ConfigureAwait(false);
                     if (rebound == null) return;
                     listener = rebound;
