@@ -27,7 +27,9 @@ namespace MibeZa.Stubs
         {
             _accepts = accepts;
             using ECDsa key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-            var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256);
+            // A subject of its own keeps chain building off any certificate that an earlier run,
+            // stopped before Dispose, left in the Root store.
+            var request = new CertificateRequest($"CN=localhost, O=stand-in {Guid.NewGuid():N}", key, HashAlgorithmName.SHA256);
             var names = new SubjectAlternativeNameBuilder();
             names.AddDnsName("localhost");
             request.CertificateExtensions.Add(names.Build());
