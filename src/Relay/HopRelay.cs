@@ -149,10 +149,10 @@ namespace MibeZa.Core.Relay
                     if (end >= 0)
                     {
                         byte[] all = head.GetBuffer();
-                        // end is one past the terminator and end - 4 drops it. For a 20-byte read
+                        // end is one past the terminator and subtracting its length drops it. For a 20-byte read
                         // "GET / HTTP/1.1\r\n\r\nAB", end is 18, the head is 14 bytes and the
                         // remainder is "AB".
-                        string reqHead = Encoding.ASCII.GetString(all, 0, end - 4);
+                        string reqHead = Encoding.ASCII.GetString(all, 0, end - ProxyHead.HeadTerminator.Length);
                         byte[] remainder = new byte[(int)head.Length - end];
                         Array.Copy(all, end, remainder, 0, remainder.Length);
                         await DialUpstreamAsync(client, reqHead, remainder, ct).ConfigureAwait(false);
