@@ -212,11 +212,11 @@ namespace MibeZa.Core.Relay
                 }
 
                 NetworkStream local = client.GetStream();
-                Task a = PipeAsync(local, tls, ct);
-                Task b = PipeAsync(tls, local, ct);
+                Task toUpstream = PipeAsync(local, tls, ct);
+                Task toClient = PipeAsync(tls, local, ct);
                 // Whichever direction finishes first ends the session. Disposing all three then
                 // stops the other pipe.
-                try { await Task.WhenAny(a, b).ConfigureAwait(false); } catch { }
+                try { await Task.WhenAny(toUpstream, toClient).ConfigureAwait(false); } catch { }
                 tls.Dispose();
                 upstreamTcp.Dispose();
                 client.Dispose();
